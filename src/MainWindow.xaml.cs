@@ -189,7 +189,7 @@ public partial class MainWindow : WpfWindow
     {
         if (!initialized || updatingAutoDimension) return;
         UpdateAutoAspectControls();
-        if (!applyingResolution && (sender == CellWidthBox || sender == CellHeightBox))
+        if (!applyingResolution && (sender == OutputWidthBox || sender == OutputHeightBox))
             UpdateResolutionSelection();
         // Restarting debounces: the preview is rebuilt 250 ms after the last change.
         previewTimer.Stop();
@@ -206,8 +206,8 @@ public partial class MainWindow : WpfWindow
         // While set, the TextChanged from writing the width skips UpdateResolutionSelection, which
         // would see the new width with the old height and switch to the manual entry.
         applyingResolution = true;
-        CellWidthBox.Text = values[0];
-        CellHeightBox.Text = values[1];
+        OutputWidthBox.Text = values[0];
+        OutputHeightBox.Text = values[1];
         applyingResolution = false;
         if (initialized) Setting_Changed(sender, e);
     }
@@ -220,8 +220,8 @@ public partial class MainWindow : WpfWindow
         AutoSizeBasisBox.IsEnabled = enabled;
         // In automatic mode only the basis dimension is editable, the other is calculated, and the
         // fit mode has no effect.
-        CellWidthBox.IsEnabled = !enabled || basisIsWidth;
-        CellHeightBox.IsEnabled = !enabled || !basisIsWidth;
+        OutputWidthBox.IsEnabled = !enabled || basisIsWidth;
+        OutputHeightBox.IsEnabled = !enabled || !basisIsWidth;
         FitBox.IsEnabled = !enabled;
     }
 
@@ -243,7 +243,7 @@ public partial class MainWindow : WpfWindow
 
     private void UpdateResolutionSelection()
     {
-        var value = CellWidthBox.Text + "," + CellHeightBox.Text;
+        var value = OutputWidthBox.Text + "," + OutputHeightBox.Text;
         var index = -1;
         // The last item is the manual entry and is never matched; any pair that is not exactly a
         // preset tag such as "1920,1080" selects it.
@@ -444,7 +444,7 @@ public partial class MainWindow : WpfWindow
         if (images.Count == 0) { StatusText.Text = "画像を追加してください"; DimensionsText.Text = ""; return; }
         try
         {
-            int width = Number(CellWidthBox, 1920, 1, 20000), height = Number(CellHeightBox, 1080, 1, 20000);
+            int width = Number(OutputWidthBox, 1920, 1, 20000), height = Number(OutputHeightBox, 1080, 1, 20000);
             int padding = Number(PaddingBox, 0, 0, 1000), gap = Number(GapBox, 0, 0, 1000);
             bool verticalOrder = LayoutBox.SelectedIndex == 1;
             int fixedCount = Math.Min(Number(ColumnsBox, 2, 1, 100), images.Count);
@@ -495,7 +495,7 @@ public partial class MainWindow : WpfWindow
                     // the catch below. A calculated dimension is not limited to the 20000 input
                     // maximum; only the size check after layout bounds it.
                     height = checked((int)Math.Ceiling(rowHeights.Sum() + (rows - 1) * gap + 2 * padding));
-                    SetCalculatedDimension(CellHeightBox, height);
+                    SetCalculatedDimension(OutputHeightBox, height);
                 }
                 else
                 {
@@ -523,7 +523,7 @@ public partial class MainWindow : WpfWindow
                     if (rowHeights.Any(value => value <= 0))
                         throw new InvalidOperationException("出力高さに対して画像間隔が大きすぎます。");
                     width = checked((int)Math.Ceiling(commonRowWidth + 2 * padding));
-                    SetCalculatedDimension(CellWidthBox, width);
+                    SetCalculatedDimension(OutputWidthBox, width);
                 }
                 double y = padding;
                 for (int row = 0; row < rows; row++)
