@@ -407,10 +407,10 @@ public partial class MainWindow : WpfWindow
                 // Fit 0 scales by the smaller ratio so the whole image shows with background
                 // around it; fit 1 scales by the larger so it covers the cell, and the overflow is
                 // clipped to the cell.
-                double cover = fit == 1 ? Math.Max(scaleX, scaleY) : Math.Min(scaleX, scaleY);
-                var drawRect = new Rect(cell.X + (cell.Width - bitmap.PixelWidth * cover) / 2,
-                    cell.Y + (cell.Height - bitmap.PixelHeight * cover) / 2,
-                    bitmap.PixelWidth * cover, bitmap.PixelHeight * cover);
+                double scale = fit == 1 ? Math.Max(scaleX, scaleY) : Math.Min(scaleX, scaleY);
+                var drawRect = new Rect(cell.X + (cell.Width - bitmap.PixelWidth * scale) / 2,
+                    cell.Y + (cell.Height - bitmap.PixelHeight * scale) / 2,
+                    bitmap.PixelWidth * scale, bitmap.PixelHeight * scale);
                 drawing.PushClip(new RectangleGeometry(cell));
                 drawing.DrawImage(bitmap, drawRect);
                 drawing.Pop();
