@@ -31,7 +31,7 @@ using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfTextBlock = System.Windows.Controls.TextBlock;
 using WpfVisual = System.Windows.Media.Visual;
 using WpfWindow = System.Windows.Window;
-using WpfInteropWindow = System.Windows.Interop.WindowInteropHelper;
+using WpfWindowInteropHelper = System.Windows.Interop.WindowInteropHelper;
 using WinFormsColorDialog = System.Windows.Forms.ColorDialog;
 using Forms = System.Windows.Forms;
 using System.Windows;
@@ -332,7 +332,7 @@ public partial class MainWindow : WpfWindow
             Color = DrawingColor.FromArgb(current.R, current.G, current.B),
         };
         // The handle wrapper makes the WinForms dialog owned by this WPF window.
-        if (dialog.ShowDialog(new DialogOwner(new WpfInteropWindow(this).Handle)) ==
+        if (dialog.ShowDialog(new DialogOwner(new WpfWindowInteropHelper(this).Handle)) ==
             Forms.DialogResult.OK)
         {
             // The dialog has no alpha, so the color is written as opaque #RRGGBB.
