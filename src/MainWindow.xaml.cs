@@ -250,14 +250,14 @@ public partial class MainWindow : WpfWindow
     private static WpfListBoxItem? ItemAt(DependencyObject? current)
     {
         while (current is not null && current is not WpfListBoxItem)
-            current = System.Windows.Media.VisualTreeHelper.GetParent(current);
+            current = VisualTreeHelper.GetParent(current);
         return current as WpfListBoxItem;
     }
 
     private void ImageList_MouseDown(object sender, WpfMouseButtonEventArgs e)
     {
         dragStart = e.GetPosition(ImageList);
-        draggedImage = (ItemAt(e.OriginalSource as DependencyObject))?.DataContext as SourceImage;
+        draggedImage = ItemAt(e.OriginalSource as DependencyObject)?.DataContext as SourceImage;
     }
 
     private void ImageList_MouseMove(object sender, WpfMouseEventArgs e)
@@ -275,7 +275,7 @@ public partial class MainWindow : WpfWindow
     private void ImageList_Drop(object sender, WpfDragEventArgs e)
     {
         if (e.Data.GetData(typeof(SourceImage)) is not SourceImage source) return;
-        var target = (ItemAt(e.OriginalSource as DependencyObject))?.DataContext as SourceImage;
+        var target = ItemAt(e.OriginalSource as DependencyObject)?.DataContext as SourceImage;
         int oldIndex = images.IndexOf(source);
         // Dropping below the last item moves the image to the end.
         int newIndex = target is null ? images.Count - 1 : images.IndexOf(target);
